@@ -113,7 +113,7 @@ namespace TypeBuilderFx.Core.Emitters
                 ParameterInfo pi = method.GetParameters()[i];
                 if (!pi.IsOut || pi.IsIn)
                 {
-                    inputAttributes.Add(new SprocParameterMappingParameter(ilGenerator, pi.Name, pi.ParameterType, pi.IsIn, pi.IsOut, i));
+                    inputAttributes.Add(new SprocParameterMappingParameter(ilGenerator, pi.Name, pi.ParameterType, pi.IsIn, pi.IsOut, i + 1));
                 }
             }
             return inputAttributes.ToArray();
@@ -135,7 +135,7 @@ namespace TypeBuilderFx.Core.Emitters
                 ParameterInfo pi = method.GetParameters()[i];
                 if (pi.IsOut)
                 {
-                    outputAttributes.Add(new SprocParameterMappingParameter(ilGenerator, pi.Name, pi.ParameterType, pi.IsIn, true, i));
+                    outputAttributes.Add(new SprocParameterMappingParameter(ilGenerator, pi.Name, pi.ParameterType.GetElementType(), pi.IsIn, true, i + 1));
                 }
             }
             if (returnParameter != null)
@@ -294,6 +294,17 @@ namespace TypeBuilderFx.Core.Emitters
             /// </SUMMARY>
             public override void StoreIn()
             {
+                if (IsOut)
+                {
+                    // an out argument is stored through its reference
+                    LocalBuilder valueVar = IlGenerator.DefineVariable(Type);
+                    IlGenerator
+                        .StoreStackInVariable(valueVar)
+                        .StackMethodParameter(_parameterIndex)
+                        .StackVariable(valueVar)
+                        .StoreStackInReference(Type);
+                    return;
+                }
                 IlGenerator.StoreStackInMethodParameter(_parameterIndex);
             }
 
@@ -303,6 +314,10 @@ namespace TypeBuilderFx.Core.Emitters
             public override void StackOut()
             {
                 IlGenerator.StackMethodParameter(_parameterIndex);
+                if (IsOut)
+                {
+                    IlGenerator.StackReferencedValue(Type);
+                }
             }
         }
 

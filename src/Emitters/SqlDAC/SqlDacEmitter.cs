@@ -363,6 +363,10 @@ namespace TypeBuilderFx.Core.Emitters
 
             // Loads the return value, if any (i.e. returns from this method with the proper output parameter)
             methodMapping.Returns();
+            if (methodMapping.ReturnParameter == null)
+            {
+                ilGenerator.ReturnStack();
+            }
         }
 
         /// <SUMMARY>
@@ -695,8 +699,9 @@ namespace TypeBuilderFx.Core.Emitters
                     LocalBuilder parameterVar = ilGenerator.DefineVariable(typeof(SqlParameter));
                     string variableName = "@" + parameter.Name;
                     ilGenerator
-                        .StackValue(variableName)
-                        .StackMethodParameter(i + 1)
+                        .StackValue(variableName);
+                    parameter.StackOut();
+                    ilGenerator
                         .BoxIfValueType(parameter.Type)
                         .StackNew(typeof(SqlParameter).GetConstructor(new Type[] { typeof(string), typeof(object) }))
                         .StoreStackInVariable(parameterVar)
@@ -807,7 +812,7 @@ namespace TypeBuilderFx.Core.Emitters
             ilGenerator
                 .StackVariableReference(transactionOptionsVar)
                 .StackValue(Options.TransactionTimeout.TotalMilliseconds)
-                .CallMethod(typeof(TimeSpan).GetMethod("FromMilliseconds"))
+                .CallMethod(typeof(TimeSpan).GetMethod("FromMilliseconds", new Type[] { typeof(double) }))
                 .CallMethod(typeof(TransactionOptions).GetMethod("set_Timeout"))
                 ;
             // Calls the constructor of the transaction
