@@ -104,7 +104,7 @@ namespace TypeBuilderFx.Tests {
         }
 
         [Fact]
-        public void RefusesNoOptionsAndMethods() {
+        public void RefusesMissingOptionsAndInterfaceMethods() {
             Assert.Throws<ArgumentNullException>("options", () => PropertyHolderEmitter.GetFactory(null));
             var exception = Assert.Throws<NotSupportedException>(() => PropertyHolderEmitter.GetFactory<IGreeter>());
             Assert.Contains("Greet", exception.Message);
