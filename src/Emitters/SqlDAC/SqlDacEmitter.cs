@@ -616,7 +616,7 @@ namespace TypeBuilderFx.Core.Emitters
         /// <PARAM name="itemType">Type of the item.</PARAM>
         private void LoadList(ILGeneratorExtender ilGenerator, LocalBuilder readerVar, IVariable listVar, Type itemType)
         {
-            Type tempListType = typeof(List<>).GetGenericTypeDefinition().MakeGenericType(new [] { itemType });
+            Type tempListType = typeof(List<>).MakeGenericType(new [] { itemType });
             LocalBuilder tempListVar = ilGenerator.DefineVariable(tempListType);
             
             ilGenerator
@@ -668,7 +668,7 @@ namespace TypeBuilderFx.Core.Emitters
             Type[] listTypeInterfaces = TypeHelper.GetAllInterfaces(listType, true);
             foreach (Type iface in listTypeInterfaces)
             {
-                if (iface.IsGenericType && iface.GetGenericTypeDefinition() == typeof(IList<>).GetGenericTypeDefinition())
+                if (iface.IsGenericType && iface.GetGenericTypeDefinition() == typeof(IList<>))
                 {
                     return iface.GetGenericArguments()[0];
                 }
