@@ -275,8 +275,6 @@ namespace TypeBuilderFx.Core.Emitters
         private void DefineCustomStaticConstructor(TypeBuilderExtender typeBuilder)
         {
             FieldBuilder fieldBuilder = typeBuilder.DefinePrivateField(CONNECTION_STRING_FIELD, typeof(string), true, true);
-            string parameterName = fieldBuilder.Name.Substring(1);
-            MethodParameter connectionStringParameter = new MethodParameter(parameterName, fieldBuilder.FieldType);
 
             ILGeneratorExtender ilGenerator = typeBuilder.DefineStaticConstructor();
 
