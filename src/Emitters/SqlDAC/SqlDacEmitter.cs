@@ -458,13 +458,13 @@ namespace TypeBuilderFx.Core.Emitters
            ilGenerator.UsingBlock(
                 () =>
                     {
-                        LocalBuilder var = ilGenerator.DefineVariable(typeof(IDataReader));
+                        LocalBuilder readerVar = ilGenerator.DefineVariable(typeof(IDataReader));
                         ilGenerator
                             .StackVariable(commandVar)
                             .CallMethod(typeof(System.Data.SqlClient.SqlCommand).GetMethod("ExecuteReader", Type.EmptyTypes))
-                            .StoreStackInVariable(var)
+                            .StoreStackInVariable(readerVar)
                             ;
-                        return var;
+                        return readerVar;
                     },
                 readerVar =>
                     {
